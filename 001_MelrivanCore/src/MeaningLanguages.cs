@@ -37,6 +37,9 @@ public static class MeaningLanguages
     public static string? SonioxCode(string? name)
         => name != null && Codes.TryGetValue(name, out var code) ? code : null;
 
+    /// <summary>The first name whose Soniox code this is; an unknown code is returned as it is.</summary>
+    public static string NameOf(string code) => Names.FirstOrDefault(n => Codes[n] == code) ?? code;
+
     /// <summary>The name shown for a language; Chinese is written in Chinese.</summary>
     public static string Display(string name) => name switch
     {

@@ -2,7 +2,7 @@
  * Holds session data: one Line per speaker whose Text keeps growing, with Fixed marking the
  * committed boundary and Meaning holding its gloss, and an Answer per click-for-more request. An
  * Answer moves from pending to Done while its reply streams in, and records timing, the first-word
- * limit, spend refusal and any provider error. Two verdicts come from that state: a finished Gloss
+ * limit, spend refusal and any provider error. Two verdicts come from that state: a finished answer
  * whose stripped text is exactly a dash counts as no question, and a first word later than a
  * nonzero Limit counts as over the limit, where a missing first word never does.
  */
@@ -82,8 +82,8 @@ public sealed class Answer
     /// <summary>Seconds until the first streamed word of the reply.</summary>
     public double? FirstWordSeconds { get; set; }
 
-    /// <summary>A "no question here" verdict: a finished gloss whose visible text is just a dash.</summary>
-    public bool IsNoQuestion => Ask == AskKind.Gloss && Done && HiddenLines.Strip(Text) == "—";
+    /// <summary>A "no question here" verdict: a finished answer whose visible text is just a dash.</summary>
+    public bool IsNoQuestion => Ask == AskKind.Answer && Done && HiddenLines.Strip(Text) == "—";
 
     /// <summary>The first word arrived later than <see cref="Limit"/> allows.</summary>
     public bool OverLimit => Limit > 0 && FirstWordSeconds is { } t && t > Limit;

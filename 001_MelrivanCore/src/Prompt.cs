@@ -92,7 +92,7 @@ public static class Prompt
             if (answer.Id == excluding || question is not null && answer.Question == question) continue;
             if (!answer.Done || answer.Error is not null || answer.IsNoQuestion) continue;
             // Only automatic and manual asks count.
-            if (answer.Ask is not (AskKind.Auto or AskKind.Manual)) continue;
+            if (answer.Ask is not AskKind.Answer) continue;
             // Quote, follow-up and hidden lines are removed, the remaining lines are joined with
             // spaces, and bold markers are stripped.
             var said = string.Join(" ", answer.Text.Split('\n').Select(l => l.Trim())
