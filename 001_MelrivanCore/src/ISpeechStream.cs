@@ -9,7 +9,7 @@ namespace Melrivan.Core;
 public interface ISpeechStream : IAsyncDisposable
 {
     event Action<SpeechUpdate>? Updated;
-    event Action<string>? Ended;
+    event Action<string?>? Ended;
 
     Task StartAsync(SpeechToken token, string language,
         IReadOnlyList<string> terms, CancellationToken ct = default);
