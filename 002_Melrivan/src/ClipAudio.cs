@@ -7,6 +7,7 @@
  * down. State changes end in Raise, which fires Changed on the UI thread, and device callbacks hop
  * to the dispatcher before they touch router state.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Threading;
 using NAudio.CoreAudioApi;

@@ -3,6 +3,7 @@
  * name under the local app-data folder. Get decrypts with the same fixed entropy that Set encrypts
  * with.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Melrivan.Core;

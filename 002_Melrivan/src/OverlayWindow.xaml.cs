@@ -170,7 +170,7 @@ public partial class OverlayWindow : Window
         {
             SessionState.Starting => ("Starting", (System.Windows.Media.Brush)B("Orange")),
             SessionState.Listening => ("Listening", B("Green")),
-            SessionState.Error => ("Problem", B("Red")),
+            SessionState.Failed => ("Problem", B("Red")),
             SessionState.Paused => ("Paused", B("Orange")),
             _ => ("Off", B("Grey")),
         };
@@ -276,7 +276,7 @@ public partial class OverlayWindow : Window
             action = "Resume";
             click = () => S.StartAsync();
         }
-        else if (S.State == SessionState.Error)
+        else if (S.State == SessionState.Failed)
         {
             info = S.StateMessage;
             // Running out is not repaired by trying again. Offer the way that actually helps there.
@@ -323,7 +323,7 @@ public partial class OverlayWindow : Window
             TranscriptPanel.Children.Add(TranscriptRow(line.Speaker, line.Text, false, line.Meaning));
 
         // What each side is still saying, shown as live rows after the finished lines.
-        foreach (var who in new[] { Speaker.Them, Speaker.You })
+        foreach (var who in new[] { Speaker.Them, Speaker.Me })
         {
             // Live rows come after the finished lines, with their side before yours, and blank
             // live text adds no row.
@@ -415,16 +415,16 @@ public partial class OverlayWindow : Window
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        // Prep card, practice answer and recap each get their own icon. The { } arm takes any
+        // Prep card, help and recap each get their own icon. The { } arm takes any
         // other kind and picks the icon by whether the user asked or the question was detected.
         header.Children.Add(new TextBlock
         {
             Text = a.Ask switch
             {
-                AskKind.PrepCard => "\uE9D5",
-                AskKind.PracticeAnswer => "\uE945",
+                AskKind.Prep => "\uE9D5",
+                AskKind.Help => "\uE945",
                 AskKind.Recap => "\uE8A5",
-                { } => a.Source == Answer.Kind.User ? "\uE765" : "\uE767", // user manual, auto detected
+                { } => a.Source == Answer.Kind.Typed ? "\uE765" : "\uE767", // user manual, auto detected
             },
             FontFamily = (System.Windows.Media.FontFamily)FindResource("IconFont"),
             Foreground = B("WMuted"), FontSize = 11, Margin = new Thickness(0, 2, 8, 0),
@@ -485,7 +485,7 @@ public partial class OverlayWindow : Window
             AnswerPanel.Children.Add(new TextBlock
             {
                 Text = a.Done ? "" :
-                       a.Ask == AskKind.PrepCard ? "Writing your prep card…" :
+                       a.Ask == AskKind.Prep ? "Writing your prep card…" :
                        a.Ask == AskKind.Recap ? "Writing your recap…" :
                        "Writing your answer…",
                 Foreground = B("WMuted"), FontSize = 14,
@@ -541,7 +541,7 @@ public partial class OverlayWindow : Window
             "negotiation, sales, or Art of Talking for casual and personal chats.",
             "Tap ⟦\uE9D5⟧ Prep card: say what the call is about and get your opening line, key points and likely " +
             "questions in a minute. For a full setup (CV, background, SOP, notes), go to ⟦\uE713⟧ Settings → Profile.",
-            "First set the languages in ⟦\uE713⟧ Settings → Listening (now: " + Languages.NameOf(P.Language) +
+            "First set the languages in ⟦\uE713⟧ Settings → Listening (now: " + MeaningLanguages.NameOf(P.Language) +
             "). Then join your call and press Start: Melrivan hears the other side and shows what to say.",
             "Stuck? Press ⟦\uE945⟧ Answer (Ctrl+Alt+Enter) any time for something to say, even if nobody asked you " +
             "anything. Auto answers questions by itself; Manual waits for you.",

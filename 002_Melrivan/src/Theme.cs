@@ -111,6 +111,9 @@ static class Theme
             r["WPanel"] = Brush("#FFFFFF");   // a raised card
         }
 
+        // The opaque fill of the prep popup and the off toggles follows the mode, so WInk stays legible on it.
+        r["Chip"] = Brush(IsDark ? "#2C2C2E" : "#F2F2F7");
+
         // The same, for the settings window: its own tokens.
         SetSettingsBrushes(r, option.Code, IsDark);
 
