@@ -65,7 +65,7 @@ public class OnDeviceStreamTests
     }
 
     [Fact]
-    public async Task Live_text_then_a_final_line_at_the_pause_and_the_rest_flushed_on_stop()
+    public async Task LiveTextThenAFinalLineAtThePauseAndTheRestFlushedOnStop()
     {
         using var s = new Scratch();
         var (updates, failures) = await Listen(s, finisher: false);
@@ -81,7 +81,7 @@ public class OnDeviceStreamTests
     }
 
     [Fact]
-    public async Task With_a_finisher_the_line_is_written_again_from_its_audio()
+    public async Task WithAFinisherTheLineIsWrittenAgainFromItsAudio()
     {
         using var s = new Scratch();
         var (updates, failures) = await Listen(s, finisher: true);
@@ -95,7 +95,7 @@ public class OnDeviceStreamTests
     }
 
     [Fact]
-    public void Silero_gate_needs_the_cleanup_pack_and_hears_voice_not_silence()
+    public void SileroGateNeedsTheCleanupPackAndHearsVoiceNotSilence()
     {
         using var s = new Scratch();
         Assert.Null(SileroGate.Load(s.Store));
@@ -122,7 +122,7 @@ public class ModelStoreTests
     }
 
     [Fact]
-    public void Adopt_copies_only_the_right_bytes_and_installed_goes_by_size()
+    public void AdoptCopiesOnlyTheRightBytesAndInstalledGoesBySize()
     {
         using var s = new Scratch();
         var store = s.Store;
@@ -145,7 +145,7 @@ public class ModelStoreTests
     }
 
     [Fact]
-    public async Task Install_finishes_a_complete_part_only_when_its_checksum_matches()
+    public async Task InstallFinishesACompletePartOnlyWhenItsChecksumMatches()
     {
         using var s = new Scratch();
         var store = s.Store;
@@ -165,7 +165,7 @@ public class ModelStoreTests
     }
 
     [Fact]
-    public async Task Install_refuses_an_unexpected_address()
+    public async Task InstallRefusesAnUnexpectedAddress()
     {
         using var s = new Scratch();
         await Assert.ThrowsAsync<InvalidOperationException>(() => s.Store.InstallAsync(Tiny("https://example.invalid/model.onnx")));
@@ -176,7 +176,7 @@ public class ModelStoreTests
 public class CatalogueTests
 {
     [Fact]
-    public void For_picks_the_narrowest_model_for_the_languages()
+    public void ForPicksTheNarrowestModelForTheLanguages()
     {
         Assert.Same(OnDeviceModels.English, OnDeviceModels.For("EN, en "));
         Assert.Same(OnDeviceModels.Chinese, OnDeviceModels.For("zh"));
@@ -186,7 +186,7 @@ public class CatalogueTests
     }
 
     [Fact]
-    public void Bundles_pair_a_live_model_with_its_second_model_and_the_cleanup_pack()
+    public void BundlesPairALiveModelWithItsSecondModelAndTheCleanupPack()
     {
         Assert.Equal([OnDeviceModels.English, OnDeviceModels.Parakeet, OnDeviceModels.Cleanup], OnDeviceModels.Bundle(OnDeviceModels.English));
         Assert.Equal([OnDeviceModels.Multilingual, OnDeviceModels.SenseVoice, OnDeviceModels.Cleanup], OnDeviceModels.Bundle(OnDeviceModels.Multilingual));
@@ -201,7 +201,7 @@ public class TextStyleTests
     static readonly string[] En = ["en"], Zh = ["zh"];
 
     [Fact]
-    public void Shouting_is_recased_and_mixed_case_is_kept()
+    public void ShoutingIsRecasedAndMixedCaseIsKept()
     {
         Assert.Equal("Hello there. I think so", TextStyle.Live("HELLO THERE. I THINK SO", En));
         Assert.Equal("Well i guess", TextStyle.Live("Well i guess", En));
@@ -210,7 +210,7 @@ public class TextStyleTests
     }
 
     [Fact]
-    public void English_questions_get_a_question_mark_and_statements_a_period()
+    public void EnglishQuestionsGetAQuestionMarkAndStatementsAPeriod()
     {
         Assert.Equal("Is it done?", TextStyle.Finish("is it done", En));
         Assert.Equal("Tell me where it is?", TextStyle.Finish("tell me where it is", En));
@@ -221,7 +221,7 @@ public class TextStyleTests
     }
 
     [Fact]
-    public void Chinese_takes_full_width_marks_from_its_particles()
+    public void ChineseTakesFullWidthMarksFromItsParticles()
     {
         Assert.Equal("你好吗？", TextStyle.Finish("你好吗", Zh));
         Assert.Equal("我很好。", TextStyle.Finish("我很好", Zh));
