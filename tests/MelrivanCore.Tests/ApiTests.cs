@@ -1,15 +1,8 @@
 using Melrivan.Core;
+using Melrivan.Example;
 using MelrivanServer;
 
 namespace Melrivan.Core.Tests;
-
-/// A secret store that keeps its values in memory.
-sealed class MemorySecrets : ISecretStore
-{
-    readonly Dictionary<string, string> _values = new();
-    public string? Get(string name) => _values.GetValueOrDefault(name);
-    public void Set(string name, string value) => _values[name] = value;
-}
 
 /// MelrivanApi against the service stand-in.
 public class ApiTests

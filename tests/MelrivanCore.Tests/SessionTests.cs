@@ -47,7 +47,7 @@ public sealed class SessionTests : IAsyncLifetime
         return path;
     }
 
-    static async Task Until(Func<bool> done, int seconds = 10)
+    internal static async Task Until(Func<bool> done, int seconds = 10)
     {
         for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(20))
             if (DateTime.UtcNow > end) throw new TimeoutException();

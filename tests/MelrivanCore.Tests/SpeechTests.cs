@@ -1,7 +1,7 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using Melrivan.Core;
+using Melrivan.Example;
 using MelrivanServer;
 
 namespace Melrivan.Core.Tests;
@@ -18,12 +18,6 @@ public class SpeechTests
         return pcm.Chunk(3200).ToArray();
     }
 
-    static async Task Until(Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < 5000) await Task.Delay(20);
-    }
-
     static Task<SpeechToken> TicketAsync(StandIn server) =>
         new MelrivanApi(server.Address, new MemorySecrets()).SpeechTokenAsync(CancellationToken.None);
 
@@ -36,7 +30,7 @@ public class SpeechTests
         stream.Updated += updates.Enqueue;
         await stream.StartAsync(await TicketAsync(server), "en", ["Kubernetes"]);
         foreach (var chunk in Speech(400, 1000)) stream.Append(chunk);
-        await Until(() => updates.Any(u => u.Endpoint));
+        await SessionTests.Until(() => updates.Any(u => u.Endpoint));
         await stream.StopAsync();
 
         var all = updates.ToList();
@@ -71,9 +65,9 @@ public class SpeechTests
         var channel = new SpeechChannel(new MelrivanApi(server.Address, new MemorySecrets()), () => new SonioxStream(),
             "en", ["Kubernetes"], updates.Enqueue, failures.Enqueue);
         await channel.StartAsync();
-        await Until(() => channel.Handovers > 0 && server.HandedBack.Count > 0);
+        await SessionTests.Until(() => channel.Handovers > 0 && server.HandedBack.Count > 0);
         foreach (var chunk in Speech(400, 600)) channel.Append(chunk);
-        await Until(() => updates.Any(u => u.Finals.Count > 0));
+        await SessionTests.Until(() => updates.Any(u => u.Finals.Count > 0));
         await channel.StopAsync();
 
         Assert.True(channel.Handovers > 0);

@@ -44,11 +44,3 @@ await session.StopAsync();
 await Task.Delay(500);
 Console.WriteLine(session.Plan?.Summary ?? session.PlanMessage);
 return 0;
-
-/// <summary>Keeps the device id for this run only.</summary>
-sealed class MemorySecrets : ISecretStore
-{
-    readonly Dictionary<string, string> _values = new();
-    public string? Get(string name) => _values.GetValueOrDefault(name);
-    public void Set(string name, string value) => _values[name] = value;
-}
