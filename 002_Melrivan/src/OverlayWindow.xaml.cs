@@ -529,7 +529,7 @@ public partial class OverlayWindow : Window
         // Drawn only when no answer is shown.
         AnswerPanel.Children.Add(new TextBlock
         {
-            Text = "Ready when you are",
+            Text = "Ready when you are", Foreground = B("WInk"),
             FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 10),
         });
 

@@ -114,7 +114,7 @@ internal static class Writer
     {
         var blocks = Blocks(profile);
         if (blocks.Count == 0)
-            return "**Prep card:** no profile was given, so fill in the interview page for a sharper card.\n" +
+            return "**Prep card:** no profile was given, so fill in the Profile page for a sharper card.\n" +
                    "Likely questions:\n- Tell me about yourself?\n- Why this, and why now?";
         var lines = new List<string> { $"**Prep card** from {blocks.Count} profile block{(blocks.Count == 1 ? "" : "s")}." };
         lines.AddRange(blocks.Select(b => $"- {b.Head}: {Opening(b.Body, 12)}"));
