@@ -37,10 +37,11 @@ public sealed class LineFinisher : IDisposable
             config.ModelConfig.Transducer.Encoder = P(secondModel.Encoder);
             config.ModelConfig.Transducer.Decoder = P(secondModel.Decoder);
             config.ModelConfig.Transducer.Joiner = P(secondModel.Joiner);
-            // The transducer can be steered towards the meeting's terms; hotwords need a beam search.
+            // The transducer can be steered towards the meeting's terms, written one a line to a
+            // hotwords file beside the model; hotwords need a beam search.
             if (terms.Count > 0)
             {
-                config.Hotwords = string.Join('\n', terms);
+                File.WriteAllLines(config.HotwordsFile = P("hotwords.txt"), terms);
                 config.DecodingMethod = "modified_beam_search";
             }
         }
@@ -50,7 +51,7 @@ public sealed class LineFinisher : IDisposable
 
         var cleanup = store.IsInstalled(OnDeviceModels.Cleanup) ? store.FolderOf(OnDeviceModels.Cleanup) : null;
         var denoiser = cleanup is null ? null
-            : new OfflineSpeechDenoiser(new() { Model = Path.Combine(cleanup, "gtcrn_simple.onnx"), NumThreads = threads });
+            : new OfflineSpeechDenoiser(new() { Model = new() { Gtcrn = new() { Model = Path.Combine(cleanup, "gtcrn_simple.onnx") }, NumThreads = threads } });
         return new LineFinisher(recognizer, denoiser, cleanup);
     }
 
@@ -61,7 +62,7 @@ public sealed class LineFinisher : IDisposable
     /// <param name="live">The live model's text for the line; the second pass goes by the audio alone.</param>
     public string? Finish(float[] audio, string live, IReadOnlyList<string> languages)
     {
-        if (denoiser is not null) audio = denoiser.Run(audio, Rate);
+        if (denoiser is not null) audio = denoiser.Run(audio, Rate).Samples;
         using var stream = recognizer.CreateStream();
         stream.AcceptWaveform(Rate, audio);
         recognizer.Decode(stream);

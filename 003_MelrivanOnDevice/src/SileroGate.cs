@@ -26,7 +26,7 @@ public sealed class SileroGate : ISpeechGate, IDisposable
     {
         var config = new VadModelConfig();
         config.SileroVad.Model = Path.Combine(cleanupFolder, "silero_vad.onnx");
-        return new VoiceActivityDetector(config);
+        return new VoiceActivityDetector(config, 60);
     }
 
     public bool IsSpeech(byte[] pcm16kMono)

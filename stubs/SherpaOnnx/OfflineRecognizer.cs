@@ -1,7 +1,8 @@
 /*
  * Stand-in for the sherpa-onnx binding's non-streaming recogniser, with only the members Melrivan
  * calls: a whole line's audio goes into a stream and is decoded at once, by loudness (see
- * StandIn.cs). Hotwords and the decoding method are taken but change nothing here.
+ * StandIn.cs). A hotwords file is checked for like the model files; it and the decoding method
+ * change nothing here.
  */
 namespace SherpaOnnx;
 
@@ -20,12 +21,13 @@ public sealed class OfflineModelConfig
     public int NumThreads { get; set; } = 1;
 }
 
-/// <summary>A non-streaming recogniser's settings; Hotwords holds one phrase a line.</summary>
+/// <summary>A non-streaming recogniser's settings; HotwordsFile names a file of one phrase a line.</summary>
 public sealed class OfflineRecognizerConfig
 {
     public OfflineModelConfig ModelConfig { get; set; } = new();
     public string DecodingMethod { get; set; } = "greedy_search";
-    public string Hotwords { get; set; } = "";
+    public string HotwordsFile { get; set; } = "";
+    public float HotwordsScore { get; set; } = 1.5f;
 }
 
 /// <summary>What a stream's audio was recognised as.</summary>
@@ -57,7 +59,7 @@ public sealed class OfflineRecognizer : IDisposable
     public OfflineRecognizer(OfflineRecognizerConfig config)
     {
         var m = config.ModelConfig;
-        StandIn.Require(m.Transducer.Encoder, m.Transducer.Decoder, m.Transducer.Joiner, m.SenseVoice.Model);
+        StandIn.Require(m.Transducer.Encoder, m.Transducer.Decoder, m.Transducer.Joiner, m.SenseVoice.Model, config.HotwordsFile);
         tokens = StandIn.Tokens(m.Tokens);
     }
 
@@ -68,7 +70,7 @@ public sealed class OfflineRecognizer : IDisposable
     {
         var words = new Words(tokens);
         words.All([.. s.Samples], s.Rate);
-        s.Result = new(string.Join(' ', words.Text));
+        s.Result = new(string.Concat(words.Text));
     }
 
     public void Dispose() { }

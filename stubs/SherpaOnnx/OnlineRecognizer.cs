@@ -111,7 +111,7 @@ public sealed class OnlineRecognizer
         s.Pending.RemoveRange(0, n);
     }
 
-    public OnlineRecognizerResult GetResult(OnlineStream s) => new(string.Join(' ', s.Words.Text), [.. s.Words.Times]);
+    public OnlineRecognizerResult GetResult(OnlineStream s) => new(string.Concat(s.Words.Text), [.. s.Words.Times]);
 
     public bool IsEndpoint(OnlineStream s)
     {

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the sherpa-onnx engine's inner work, shared by the stand-in recognisers, voice
  * detector and noise remover. No model is run: a loud stretch of audio stands for a word, and the
- * word written is the next token of the model's tokens.txt. The model files are only checked for.
+ * word written is the next token of the model's tokens.txt, "▁" read as a space as in the binding's
+ * text. The model files are only checked for.
  */
 namespace SherpaOnnx;
 
@@ -27,12 +28,12 @@ static class StandIn
             if (f.Length > 0 && !File.Exists(f)) throw new FileNotFoundException($"{f} does not exist", f);
     }
 
-    /// <summary>The tokens of a tokens.txt: the first field of each line.</summary>
+    /// <summary>The tokens of a tokens.txt: the first field of each line, less the markers in angle brackets (&lt;blk&gt;, &lt;unk&gt;), with "▁" turned into a space.</summary>
     public static string[] Tokens(string path)
     {
         Require(path);
         var tokens = File.ReadLines(path).Select(static l => l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
-            .Where(static f => f.Length > 0).Select(static f => f[0]).ToArray();
+            .Where(static f => f.Length > 0 && !(f[0].StartsWith('<') && f[0].EndsWith('>'))).Select(static f => f[0].Replace('▁', ' ')).ToArray();
         return tokens.Length > 0 ? tokens : throw new InvalidDataException($"{path} holds no tokens");
     }
 }

@@ -24,7 +24,8 @@ public sealed class VoiceActivityDetector : IDisposable
     readonly List<float> speech = [];
     bool detected;
 
-    public VoiceActivityDetector(VadModelConfig config) => StandIn.Require(config.SileroVad.Model);
+    /// <summary>The buffer for speech segments is not bounded here, so its size is taken and not used.</summary>
+    public VoiceActivityDetector(VadModelConfig config, float bufferSizeInSeconds) => StandIn.Require(config.SileroVad.Model);
 
     /// <summary>Takes one window (512 samples at 16 kHz).</summary>
     public void AcceptWaveform(float[] samples)

@@ -43,11 +43,11 @@ public class OnDeviceStreamTests
     static async Task<(List<SpeechUpdate> Updates, List<Exception> Failures)> Listen(Scratch s, bool finisher)
     {
         var model = OnDeviceModels.English;
-        s.Write(model, "hello", "world", "how");
+        s.Write(model, "<blk>", "▁hello", "▁world", "▁how");
         LineFinisher? finish = null;
         if (finisher)
         {
-            s.Write(OnDeviceModels.SecondFor(model), "alpha", "beta");
+            s.Write(OnDeviceModels.SecondFor(model), "<blk>", "▁alpha", "▁beta");
             s.Write(OnDeviceModels.Cleanup);
             finish = LineFinisher.Load(s.Store, OnDeviceModels.SecondFor(model), 1, ["Kubernetes"]);
         }
