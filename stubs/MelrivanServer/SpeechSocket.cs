@@ -14,8 +14,8 @@ using System.Text.Json.Nodes;
 
 namespace MelrivanServer;
 
-/// <summary>One /speech connection; heard counts each message's seconds and says whether any listening is left.</summary>
-internal sealed class SpeechSocket(WebSocket ws, Func<double, bool>? heard)
+/// <summary>One /speech connection; heard counts each message's seconds against the listening left, and ends nothing.</summary>
+internal sealed class SpeechSocket(WebSocket ws, Action<double>? heard)
 {
     const int FrameSamples = 320;
     const double LoudRms = 1000;
@@ -58,7 +58,7 @@ internal sealed class SpeechSocket(WebSocket ws, Func<double, bool>? heard)
                 else
                 {
                     Feed(data);
-                    if (!heard(data.Length / 32000.0)) { FinishWord(); await SendAsync(); await ErrorAsync(402, "listening_used_up", "The listening time is used up."); return; }
+                    heard(data.Length / 32000.0);
                 }
                 if (_word is not null) Add(_word, _wordStart, _lastLoud, false);
                 await SendAsync();

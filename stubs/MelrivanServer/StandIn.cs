@@ -3,7 +3,8 @@
  * is not rebuilt: every device id (the bearer key) starts unpaid on the free plan with a small free
  * allowance of answers and listening seconds, counted down for real; activation always refuses and
  * no key passes it. Only a test's own StandInOptions may set other counts. Answers and line fixes
- * come from Writer, speech tickets point at this server's own /speech websocket on 127.0.0.1.
+ * come from Writer, speech tickets point at this server's own /speech websocket on 127.0.0.1 and
+ * last no longer than the device's listening left; the socket counts what it hears against it.
  */
 using System.Net;
 using System.Text.Json;
@@ -18,7 +19,7 @@ public sealed class StandInOptions
     public int Port { get; init; }
     public int FreeAnswers { get; init; } = 5;
     public int FreeListenSeconds { get; init; } = 600;
-    /// <summary>The lifetime of a speech ticket and its key.</summary>
+    /// <summary>The longest lifetime of a speech ticket and its key.</summary>
     public int TicketSeconds { get; init; } = 300;
 }
 
@@ -171,11 +172,15 @@ public sealed class StandIn : IAsyncDisposable
         var device = DeviceOf(ctx);
         var key = Guid.NewGuid().ToString("N");
         var session = "s-" + Guid.NewGuid().ToString("N")[..12];
-        var expires = DateTime.UtcNow.AddSeconds(_options.TicketSeconds);
+        int seconds;
+        DateTime expires;
         bool usedUp;
         lock (_lock)
         {
             usedUp = device.ListenLeft < 1;
+            // A ticket lasts no longer than the listening left; the client asks for the next one before it ends.
+            seconds = Math.Min(_options.TicketSeconds, (int)device.ListenLeft);
+            expires = DateTime.UtcNow.AddSeconds(seconds);
             if (!usedUp) { _tickets[key] = new Ticket(device, session, expires); _issued.Add(session); }
         }
         if (usedUp)
@@ -186,7 +191,7 @@ public sealed class StandIn : IAsyncDisposable
         await Json(ctx, 200, new JsonObject
         {
             ["api_key"] = key, ["url"] = $"ws://127.0.0.1:{ctx.Connection.LocalPort}/speech", ["model"] = "stt-rt-v3",
-            ["session"] = session, ["seconds"] = _options.TicketSeconds, ["listen_left_seconds"] = (int)device.ListenLeft,
+            ["session"] = session, ["seconds"] = seconds, ["listen_left_seconds"] = (int)device.ListenLeft,
             ["expires_at"] = expires.ToString("o"),
         });
     }
@@ -216,9 +221,9 @@ public sealed class StandIn : IAsyncDisposable
         await new SpeechSocket(ws, ticket is null ? null : seconds => Heard(ticket, seconds)).RunAsync(ticket?.Stopped.Token ?? default);
     }
 
-    /// <summary>Counts heard audio against the ticket's device; false once its listening is used up.</summary>
-    bool Heard(Ticket ticket, double seconds)
+    /// <summary>Counts heard audio against the ticket's device, down to nothing.</summary>
+    void Heard(Ticket ticket, double seconds)
     {
-        lock (_lock) return (ticket.Device.ListenLeft = Math.Max(0, ticket.Device.ListenLeft - seconds)) > 0;
+        lock (_lock) ticket.Device.ListenLeft = Math.Max(0, ticket.Device.ListenLeft - seconds);
     }
 }

@@ -3,7 +3,8 @@
  * an answer quotes the heard question back, names the profile blocks it drew on and ends with an
  * [[angles: …]] line made from the question's longer words ("—" when the heard text holds no
  * question); help works from what is being said right now, prep from the profile blocks, recap
- * from the transcript lines. Line fixes apply the spelling of the context's terms.
+ * from the transcript lines. A request that asks for a way ("Answer it this way: …") gets a reply
+ * that says it takes that way. Line fixes apply the spelling of the context's terms.
  */
 using System.Text.RegularExpressions;
 
@@ -17,13 +18,21 @@ internal static class Writer
         "can", "could", "would", "do", "does", "did", "is", "are", "should",
     };
 
-    public static string Reply(string kind, string profile, string user) => kind switch
+    public static string Reply(string kind, string profile, string user)
     {
-        "help" => Help(profile, user),
-        "prep" => Prep(profile),
-        "recap" => Recap(user),
-        _ => Answer(profile, user),
-    };
+        var reply = kind switch
+        {
+            "help" => Help(profile, user),
+            "prep" => Prep(profile),
+            "recap" => Recap(user),
+            _ => Answer(profile, user),
+        };
+        var way = Regex.Match(user, @"Answer it this way: (.+?)\.(?:\s|$)");
+        if (!way.Success || reply == "—") return reply;
+        var lines = reply.Split('\n').ToList();
+        lines.Insert(1, $"Taking it this way: {way.Groups[1].Value}.");
+        return string.Join('\n', lines);
+    }
 
     /// <summary>The reply in word groups, as the stream sends it.</summary>
     public static IEnumerable<string> Pieces(string text) =>

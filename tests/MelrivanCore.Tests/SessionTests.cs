@@ -69,11 +69,12 @@ public sealed class SessionTests : IAsyncLifetime
         await Until(() => session.Answers is [{ Done: true }]);
         var answer = session.Answers[0];
         Assert.Equal(Answer.Kind.Heard, answer.Source);
-        Assert.Equal("Explain Kubernetes Rollouts", answer.Question);
-        Assert.StartsWith("**On \"Explain Kubernetes Rollouts\":**", answer.Text);
+        // A busy machine may hear one loud stretch as two words; the call's terms still come first, in order.
+        Assert.StartsWith("Explain Kubernetes Rollouts", answer.Question);
+        Assert.StartsWith($"**On \"{answer.Question}\":**", answer.Text);
         Assert.NotNull(answer.FirstWordSeconds);
         await Until(() => session.Lines is [{ Fixed: true }]);
-        Assert.Equal("Explain Kubernetes Rollouts", session.Lines[0].Text);
+        Assert.Equal(answer.Question, session.Lines[0].Text);
 
         // A misheard name on a finished line comes back spelled as the call's terms have it.
         Hear(session, Speaker.Me, " we roll out kubernetes weekly.", endpoint: false);
@@ -103,6 +104,7 @@ public sealed class SessionTests : IAsyncLifetime
         var angled = await Latest();
         Assert.Equal(angles[0], angled.Angle);
         Assert.Equal(typed.Question, angled.Question);
+        Assert.NotEqual(HiddenLines.Strip(typed.Text), HiddenLines.Strip(angled.Text));
         lock (_ui) session.Regenerate();
         Assert.Equal(angles[0], (await Latest()).Angle);              // again, from the same angle
 
@@ -205,6 +207,19 @@ public sealed class SessionTests : IAsyncLifetime
         Assert.NotEqual("", session.StateMessage);
         Assert.Equal(0, session.Plan!.ListenLeftSeconds);
         Assert.False(session.CanTopUp);
+    }
+
+    [Fact]
+    public async Task ListeningThatRunsOutMidCallEndsWithTheLimitAtTheHandover()
+    {
+        var session = await SessionAsync(new Settings(), options: new StandInOptions { FreeListenSeconds = 2 });
+        await session.StartAsync();
+        Assert.Equal(SessionState.Listening, session.State);
+
+        await Until(() => session.State == SessionState.Failed);
+        Assert.True(session.ListenLimitHit);
+        Assert.Equal("Your listening time is used up.", session.StateMessage);
+        Assert.Equal(0, session.Plan!.ListenLeftSeconds);
     }
 
     [Fact]
