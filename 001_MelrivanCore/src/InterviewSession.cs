@@ -225,6 +225,7 @@ public sealed class InterviewSession
             // FiredUpToMs jumps to the newest timestamp so words heard before the reset are never
             // part of the next question.
             e.LineFinal = ""; e.LiveText = ""; e.Live.Clear(); e.FiredUpToMs = e.LastMs;
+            e.MeaningBuf = ""; e.MeaningLive = "";
         }
         Notify();
     }
@@ -245,7 +246,7 @@ public sealed class InterviewSession
         // A new start clears the limit flag; ShowProblem sets it again if the listener refuses for
         // the same reason.
         ListenLimitHit = false;
-        _listenCts = new CancellationTokenSource();
+        var cts = _listenCts = new CancellationTokenSource();
         foreach (var (e, ear) in _ears)
         {
             // Leftover settled text from a previous run is saved as a line before the ears are
@@ -267,7 +268,9 @@ public sealed class InterviewSession
             // The recognizer and error callbacks are wrapped in _post so Heard and ListenerFailed
             // run on the UI thread, the only one that touches state.
             await _listener.StartAsync(_settings.ListenMic, (speaker, upd) => _post(() => Heard(speaker, upd)),
-                err => _post(() => ListenerFailed(err)), _listenCts.Token);
+                err => _post(() => ListenerFailed(err)), cts.Token);
+            // A stop pressed while connecting has already let the listener go and set Off.
+            if (cts.IsCancellationRequested) return;
             State = SessionState.Listening;
             Status = _listener.Note ?? "";
             _lastHeard = DateTime.UtcNow;
@@ -276,6 +279,7 @@ public sealed class InterviewSession
             _idleTimer = new Timer(_ => _post(CheckIdle), null, IdleCheckEvery, IdleCheckEvery);
             RefreshPlanAsync();
         }
+        catch (Exception) when (cts.IsCancellationRequested) { }   // stopped while connecting
         catch (Exception e)
         {
             // The listener is stopped on failure so no half-started voice link stays open.
@@ -719,7 +723,8 @@ public sealed class InterviewSession
                     if (left is { } l && l != Plan?.TotalLeft) RefreshPlanAsync();
                 });
             }
-            catch (OperationCanceledException) when (cts.IsCancellationRequested) { }
+            // A replaced or cancelled answer keeps what it got, and stops showing as in progress.
+            catch (OperationCanceledException) when (cts.IsCancellationRequested) { _post(() => { answer.Done = true; Notify(); }); }
             catch (Exception e)
             {
                 _post(() =>

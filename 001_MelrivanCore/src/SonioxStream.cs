@@ -137,8 +137,12 @@ public sealed class SonioxStream : ISpeechStream, IAsyncDisposable
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // A dead server can stay silent during the handshake; without this the send loop parks forever.
         timeout.CancelAfter(TimeSpan.FromSeconds(15));
-        await conn.Ws.ConnectAsync(new Uri(_token.Url), timeout.Token);
-        await conn.Ws.SendAsync(Encoding.UTF8.GetBytes(ConfigJson(_token.Model, _language, _terms, EndpointMs, TranslateTo, Domain)), WebSocketMessageType.Text, true, timeout.Token);
+        try
+        {
+            await conn.Ws.ConnectAsync(new Uri(_token.Url), timeout.Token);
+            await conn.Ws.SendAsync(Encoding.UTF8.GetBytes(ConfigJson(_token.Model, _language, _terms, EndpointMs, TranslateTo, Domain)), WebSocketMessageType.Text, true, timeout.Token);
+        }
+        catch { conn.Ws.Dispose(); throw; }   // a socket that never opened is let go too
         conn.Receive = Task.Run(() => ReceiveLoop(conn));
         // Reset after the handshake, so ConnectedTime leaves out connect time while SlowestConnect
         // includes it.
@@ -213,7 +217,7 @@ public sealed class SonioxStream : ISpeechStream, IAsyncDisposable
                 // A connection whose receive loop ended is dropped and its time counted. An error
                 // ends the session. Without a gate an ended connection ends the session, while
                 // with a gate the loop waits for speech and reconnects.
-                if (_conn is { Finished: true } dead) { _conn = null; ConnectedTime += DateTime.UtcNow - dead.OpenedAt; if (dead.Error is not null) { Finish(dead.Error); return; } if (Gate is null) { Finish(null); return; } }
+                if (_conn is { Finished: true } dead) { _conn = null; ConnectedTime += DateTime.UtcNow - dead.OpenedAt; dead.Ws.Dispose(); if (dead.Error is not null) { Finish(dead.Error); return; } if (Gate is null) { Finish(null); return; } }
                 if (_conn is null)
                 {
                     // Drops the oldest chunks while the rest still cover maxPreRoll. With

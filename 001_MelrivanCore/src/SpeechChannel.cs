@@ -95,8 +95,11 @@ public sealed class SpeechChannel : ISpeechChannel
         _clock.Start();
         var slice = await OpenAsync(ct);
         // The slice becomes current only after its connection is running; until then Append drops
-        // audio.
-        lock (_lock) _current = slice;
+        // audio. A StopAsync that ran while it was opening has it closed instead, under the same
+        // lock that StopAsync clears the current slice under.
+        bool started;
+        lock (_lock) { started = !_stopping; if (started) _current = slice; }
+        if (!started) await CloseAsync(slice);
     }
 
     /// <summary>
@@ -189,10 +192,12 @@ public sealed class SpeechChannel : ISpeechChannel
             // The next connection is fully open before the old one is touched, so audio keeps
             // flowing into the old one meanwhile.
             var next = await OpenAsync(CancellationToken.None);
-            // StopAsync may have run while this connection was opening; it is then closed and its
-            // ticket handed back instead of being made current.
-            if (_stopping) { await CloseAsync(next); return; }
-            lock (_lock) _current = next;
+            // StopAsync, or another handover of the same slice, may have run while this connection
+            // was opening; it is then closed and its ticket handed back instead of being made
+            // current. The check and the swap share the lock that StopAsync clears the slice under.
+            bool swapped;
+            lock (_lock) { swapped = !_stopping && ReferenceEquals(_current, old); if (swapped) _current = next; }
+            if (!swapped) { await CloseAsync(next); return; }
             Interlocked.Increment(ref _handovers);
             // Only now is the connection being replaced allowed to go.
             if (old is not null) await CloseAsync(old);

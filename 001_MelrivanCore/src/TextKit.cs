@@ -51,8 +51,9 @@ public static class TextKit
             {
                 // A fence as it usually arrives: "css" with nothing after it.
                 var lines = part.Split('\n').ToList();
-                // For "```\nx```" the empty first line is dropped the same way.
-                if (lines.Count > 0 && !lines[0].Contains(' ') && lines[0].Trim().Length < 20) lines.RemoveAt(0);
+                // For "```\nx```" the empty first line is dropped the same way; a fence on one line,
+                // "```x=1```", has no tag and keeps its only line.
+                if (lines.Count > 1 && !lines[0].Contains(' ') && lines[0].Trim().Length < 20) lines.RemoveAt(0);
                 // Only newlines are trimmed from the ends, so leading indentation survives.
                 var code = string.Join("\n", lines).Trim('\n', '\r');
                 if (code.Length > 0) segments.Add((true, code));

@@ -118,15 +118,17 @@ public sealed class ClipLibrary
         Folder = folder;
         // Made sure of before loading and before any save.
         Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, "clips.json");
         try
         {
-            var path = Path.Combine(folder, "clips.json");
             if (File.Exists(path))
                 Clips = (JsonSerializer.Deserialize<List<VoiceClip>>(File.ReadAllText(path)) ?? new())
                     .Where(c => File.Exists(PathOf(c))).ToList();
         }
         catch
         {
+            // An unreadable list is kept aside, so the next save can't overwrite the only copy of it.
+            try { File.Copy(path, path + ".unreadable", overwrite: true); } catch { }
             Clips = new();
         }
     }

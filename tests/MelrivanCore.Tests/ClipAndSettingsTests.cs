@@ -42,6 +42,14 @@ public sealed class ClipAndSettingsTests : IDisposable
         reloaded.Delete(reloaded.Clips[0]);
         Assert.Empty(new ClipLibrary(_folder).Clips);
         Assert.False(File.Exists(library.PathOf(second)));
+
+        // A list that can't be read is not lost to the next save.
+        const string unreadable = "[{\"Name\": \"Intro\", \"File\": \"clip-1.wav\"";
+        File.WriteAllText(Path.Combine(_folder, "clips.json"), unreadable);
+        var started = new ClipLibrary(_folder);
+        Assert.Empty(started.Clips);
+        AddClip(started, "Thanks");
+        Assert.Contains(unreadable, Directory.GetFiles(_folder).Select(File.ReadAllText));
     }
 
     [Fact]

@@ -250,16 +250,28 @@ public sealed class SessionTests : IAsyncLifetime
         listener.Fail(new MelrivanException("The call audio stopped."));
         await Until(() => session.State == SessionState.Failed);
         Assert.Equal("The call audio stopped.", session.StateMessage);
+
+        // A press while connecting stops it for good, however the listener's start then ends.
+        var connecting = new TaskCompletionSource();
+        listener.Connecting = connecting.Task;
+        var starting = session.StartAsync();
+        Assert.Equal(SessionState.Starting, session.State);
+        session.Toggle();
+        await Until(() => session.State == SessionState.Off);
+        connecting.SetResult();
+        await starting;
+        Assert.Equal(SessionState.Off, session.State);
     }
 
-    /// A listener that starts and hears nothing by itself.
+    /// A listener that starts (once Connecting ends) and hears nothing by itself.
     sealed class QuietListener : IListener
     {
         Action<Exception>? _failed;
+        public Task Connecting { get; set; } = Task.CompletedTask;
         public string Note => "";
         public event Action<string>? Progress { add { } remove { } }
         public Task StartAsync(bool mic, Action<Speaker, SpeechUpdate> onUpdate, Action<Exception> onFailed, CancellationToken ct)
-        { _failed = onFailed; return Task.CompletedTask; }
+        { _failed = onFailed; return Connecting; }
         public Task StopAsync() => Task.CompletedTask;
         public void Fail(Exception e) => _failed?.Invoke(e);
     }
