@@ -177,7 +177,7 @@ internal sealed class ClipAudio
             if (RouterOn && e.Exception is not null)
                 _ui.BeginInvoke(new Action(() => Restart(output: false)));
         };
-        cap.StartRecording();
+        try { cap.StartRecording(); } catch { cap.Dispose(); throw; }   // Watch tries again with a new one
         _mic = cap;
     }
 
@@ -281,17 +281,19 @@ internal sealed class ClipAudio
     /// <summary>Plays a clip to the default output and returns the player so it can be stopped.</summary>
     static IWavePlayer PlayOnSpeakers(string path, float volume)
     {
+        WaveFileReader? reader = null;
+        WasapiOut? player = null;
         try
         {
             // The reader stays open while the player runs and is disposed when playback stops.
-            var reader = new WaveFileReader(path);
-            var player = new WasapiOut(AudioClientShareMode.Shared, latency: 60);
+            reader = new WaveFileReader(path);
+            player = new WasapiOut(AudioClientShareMode.Shared, latency: 60);
             player.Init(new VolumeSampleProvider(reader.ToSampleProvider()) { Volume = volume }.ToWaveProvider());
             player.PlaybackStopped += (_, _) => reader.Dispose();
             player.Play();
             return player;
         }
-        catch { return null; }     // a bad monitor is not worth failing a clip over
+        catch { player?.Dispose(); reader?.Dispose(); return null; }     // a bad monitor is not worth failing a clip over
     }
 
     /// <summary>One channel of float32 at 48 kHz - what both the mixer and the recorder want.</summary>
@@ -384,7 +386,8 @@ internal sealed class ClipAudio
                 WaveFormat.CreateIeeeFloatWaveFormat(48000, 1));
             _recordFrames = 0;
 
-            var cap = new WasapiCapture(device, true, 20);
+            // Kept at once, so CloseRecorder lets it go even if starting it fails.
+            var cap = _recorder = new WasapiCapture(device, true, 20);
             var fmt = cap.WaveFormat;
             bool isFloat = fmt.Encoding == WaveFormatEncoding.IeeeFloat
                            || (fmt is WaveFormatExtensible ex && ex.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT);
@@ -406,15 +409,15 @@ internal sealed class ClipAudio
                 Raise();
             };
             cap.StartRecording();
-            _recorder = cap;
             Recording = true;
             RecordSeconds = 0;
             Raise();
         }
         catch (Exception e)
         {
-            // Closes whatever had been opened before the failure.
+            // Closes whatever had been opened before the failure, and drops the clip file it began.
             CloseRecorder();
+            TryDelete(_recordFile);
             Fail("Couldn't start recording: " + e.Message + " Check Windows Settings → Privacy & security → Microphone.");
         }
     }

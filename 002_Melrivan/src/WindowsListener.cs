@@ -96,6 +96,7 @@ sealed class WindowsListener : IListener
                 capture.Dispose();
                 throw new MelrivanException("Couldn't download the free speech model. Check your internet connection and try again. (" + ex.Message + ")");
             }
+            catch { capture.Dispose(); throw; } // cancelled mid-download: give back the device too
             // On this PC, lines are refined by a second model that knows this meeting's terms
             var finisher = model is null ? null : await FinisherFor(model, terms);
 
@@ -192,7 +193,7 @@ sealed class WindowsListener : IListener
             catch { return null; }
         }
 
-        NAudio.CoreAudioApi.MMDeviceEnumerator devices = new();
+        using NAudio.CoreAudioApi.MMDeviceEnumerator devices = new();
         // Loopback capture needs a default playback device.
         if (!devices.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
             throw new MelrivanException("No speakers or headphones found. Plug them in, then press Start again.");
@@ -211,7 +212,7 @@ sealed class WindowsListener : IListener
                 try
                 {
                     // Captured with event sync and a 50 ms buffer.
-                    var device = devices.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+                    using var device = devices.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
                     // The default communications microphone
                     await Ear(Speaker.Me, new WasapiCapture(device, true, 50), "microphone", myLanguages, null, true);
                     // The Bluetooth tip is appended after any earlier note.
@@ -219,7 +220,7 @@ sealed class WindowsListener : IListener
                         Note = (Note is null ? "" : Note + " ") + BluetoothTip;
                 }
                 catch (MelrivanException) { throw; }
-                catch (Exception)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     // Non-MelrivanException failures here leave the call-audio ear running.
                     Note = "Couldn't use the microphone (check Windows Settings → Privacy → Microphone), so only the interviewer is heard.";
