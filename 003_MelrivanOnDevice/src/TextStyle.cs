@@ -34,6 +34,12 @@ public static class TextStyle
         "如何", "是否", "有没有", "是不是", "能不能", "可不可以", "几",
     };
 
+    /// <summary>
+    /// Common words that hold a particle but ask nothing ("so", "like this", "almost"); they are
+    /// taken out before the particles are looked for.
+    /// </summary>
+    static readonly string[] ZhPlain = { "这么", "那么", "几乎" };
+
     /// <summary>CJK ideographs, Hangul and kana, without punctuation.</summary>
     public static bool IsCjk(char c)
         => (c >= 0x3400 && c <= 0x9FFF)
@@ -64,7 +70,8 @@ public static class TextStyle
         bool question;
         if (cjk)
         {
-            question = ZhQuestion.Any(cased.Contains);
+            var plain = ZhPlain.Aggregate(cased, (t, word) => t.Replace(word, " "));
+            question = ZhQuestion.Any(plain.Contains);
         }
         else
         {
