@@ -733,10 +733,10 @@ public sealed class InterviewSession
                     answer.Error = Friendly(e);
                     // Out-of-answers marks the answer and updates the plan from the error's
                     // status.
-                    if (e is OutOfAnswersException out_)
+                    if (e is OutOfAnswersException outOfAnswers)
                     {
                         answer.OutOfAnswers = true;
-                        if (out_.Status != null) { Plan = out_.Status; PlanChanged?.Invoke(); }
+                        if (outOfAnswers.Status != null) { Plan = outOfAnswers.Status; PlanChanged?.Invoke(); }
                     }
                     Notify();
                 });

@@ -91,7 +91,7 @@ public static class Prompt
             // out.
             if (answer.Id == excluding || question is not null && answer.Question == question) continue;
             if (!answer.Done || answer.Error is not null || answer.IsNoQuestion) continue;
-            // Only automatic and manual asks count.
+            // Only answers count, heard or typed; cards and recaps are left out.
             if (answer.Ask is not AskKind.Answer) continue;
             // Quote, follow-up and hidden lines are removed, the remaining lines are joined with
             // spaces, and bold markers are stripped.

@@ -239,7 +239,7 @@ public sealed class SonioxStream : ISpeechStream, IAsyncDisposable
                         return;
                     }
                     var cat = new MemoryStream();
-                    foreach (var c2 in preRoll) cat.Write(c2);
+                    foreach (var held in preRoll) cat.Write(held);
                     preRoll.Clear(); preRollBytes = 0;
                     await _conn.Ws.SendAsync(cat.ToArray(), WebSocketMessageType.Binary, true, ct);
                     lastRealAudio = lastSent = DateTime.UtcNow;

@@ -208,13 +208,13 @@ internal sealed class ClipAudio
         // This also rebuilds an output that stopped without raising an error, because its
         // PlaybackState is then no longer Playing.
         if (_out is null || _out.PlaybackState != PlaybackState.Playing) Restart(output: true);
-        string now;
+        string currentId;
         // The device is disposed right after its ID is read, since only the ID is compared.
-        using (var d = VbCable.RealMic()) now = d?.ID;
+        using (var d = VbCable.RealMic()) currentId = d?.ID;
         // The mic is rebuilt when the real mic now found has a different ID from the one in use,
         // or when one turned up while the router was running without a mic. Both null means no
         // mic, and nothing happens.
-        if (now != _micId || (_mic is null && now is not null)) Restart(output: false);
+        if (currentId != _micId || (_mic is null && currentId is not null)) Restart(output: false);
     }
 
     // --- playback ---
@@ -322,7 +322,7 @@ internal sealed class ClipAudio
                 }
 
             // Input at 48 kHz needs no conversion.
-            if (fmt.SampleRate == 48000) return mono.ToArray();
+            if (fmt.SampleRate == MicMixer.Rate) return mono.ToArray();
 
             // At other rates, the mono floats are packed into raw bytes and passed as one channel
             // of 32-bit float through the same MicMixer.Converter the mic input uses.
@@ -341,7 +341,7 @@ internal sealed class ClipAudio
         /// <summary>
         /// The output format is fixed at 48 kHz stereo float, while the mixer renders mono.
         /// </summary>
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(MicMixer.Rate, 2);
         float[] _mono = Array.Empty<float>();
 
         public int Read(float[] buffer, int offset, int count)
@@ -383,7 +383,7 @@ internal sealed class ClipAudio
             _recordFile = Library.NewFileName();
             _writer = new WaveFileWriter(
                 Library.PathOf(new VoiceClip { File = _recordFile }),
-                WaveFormat.CreateIeeeFloatWaveFormat(48000, 1));
+                WaveFormat.CreateIeeeFloatWaveFormat(MicMixer.Rate, 1));
             _recordFrames = 0;
 
             // Kept at once, so CloseRecorder lets it go even if starting it fails.
@@ -404,7 +404,7 @@ internal sealed class ClipAudio
                     _writer?.WriteSamples(samples, 0, samples.Length);
                     _recordFrames += samples.Length;
                 }
-                RecordSeconds = _recordFrames / 48000d;
+                RecordSeconds = _recordFrames / (double)MicMixer.Rate;
                 // This runs on the capture thread, and Raise moves Changed to the UI thread.
                 Raise();
             };
@@ -426,7 +426,7 @@ internal sealed class ClipAudio
     {
         if (!Recording) return;
         string file = _recordFile;
-        double seconds = _recordFrames / 48000d;
+        double seconds = _recordFrames / (double)MicMixer.Rate;
         // Closing first finishes the WAV file before the library sees it.
         CloseRecorder();
         // Anything under half a second is discarded: 24,000 samples give exactly 0.5 s and are

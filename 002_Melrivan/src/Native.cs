@@ -75,8 +75,8 @@ internal static class Native
         if (!SetWindowDisplayAffinity(hwnd, hidden ? WDA_EXCLUDEFROMCAPTURE : WDA_NONE) && hidden)
             SetWindowDisplayAffinity(hwnd, WDA_MONITOR);
         // The affinity is read back so callers learn which mode took effect; a failed read gives
-        // 0.
-        return GetWindowDisplayAffinity(hwnd, out uint affinity) ? affinity : 0;
+        // WDA_NONE.
+        return GetWindowDisplayAffinity(hwnd, out uint affinity) ? affinity : WDA_NONE;
     }
 
     public static void HidePopupFromCapture(Visual popupContent, bool hidden)

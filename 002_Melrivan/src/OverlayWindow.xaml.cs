@@ -168,7 +168,7 @@ public partial class OverlayWindow : Window
         // into the last arm as "Off" in grey.
         var (status, colour) = S.State switch
         {
-            SessionState.Starting => ("Starting", (System.Windows.Media.Brush)B("Orange")),
+            SessionState.Starting => ("Starting", B("Orange")),
             SessionState.Listening => ("Listening", B("Green")),
             SessionState.Failed => ("Problem", B("Red")),
             SessionState.Paused => ("Paused", B("Orange")),

@@ -80,14 +80,14 @@ sealed class WindowsListener : IListener
             catch (Exception ex) when (ex is not OperationCanceledException) { }
 
         // One capture device into one speech channel
-        async Task Ear(Speaker speaker, IWaveIn capture, string what, string language, string? translateTo, bool always)
+        async Task Ear(Speaker speaker, IWaveIn capture, string what, string language, string? translateTo, bool allowOnDevice)
         {
             OnDeviceModel? model;
             try
             {
-                // When always is false, as for the call audio, no local model is chosen and the
+                // When allowOnDevice is false, as for the call audio, no local model is chosen and the
                 // ear goes online.
-                model = await StandardModel(language, always, ct);
+                model = await StandardModel(language, allowOnDevice, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -146,9 +146,9 @@ sealed class WindowsListener : IListener
         }
 
         // The free model for these languages, downloaded once; none when it doesn't cover them
-        async Task<OnDeviceModel?> StandardModel(string languages, bool always, CancellationToken ct)
+        async Task<OnDeviceModel?> StandardModel(string languages, bool allowOnDevice, CancellationToken ct)
         {
-            if (!always || !Settings.StandardCovers(languages)) return null;
+            if (!allowOnDevice || !Settings.StandardCovers(languages)) return null;
             var model = OnDeviceModels.For(languages);
             if (model is null) return null;
             // Download whatever of its bundle is missing

@@ -18,7 +18,7 @@ public static class OnDeviceModels
     const string Gh = "https://github.com/k2-fsa/sherpa-onnx/releases/download/";
 
     /// <summary>The second listener that runs alongside the live model: Parakeet when the live model is English only, SenseVoice for anything else.</summary>
-    public static OnDeviceModel SecondFor(OnDeviceModel live) { var c = live.Languages; return c is { Length: 1 } && c[0] == "en" ? Parakeet : SenseVoice; }
+    public static OnDeviceModel SecondFor(OnDeviceModel live) { var languages = live.Languages; return languages is { Length: 1 } && languages[0] == "en" ? Parakeet : SenseVoice; }
     /// <summary>The full speech set for one language choice: its live listener, the second one, and the voice-detecting cleanup.</summary>
     public static OnDeviceModel[] Bundle(OnDeviceModel live) => [live, SecondFor(live), Cleanup];
     /// <summary>

@@ -24,7 +24,7 @@ public sealed class OnDeviceStream : ISpeechStream, IAsyncDisposable
     readonly OnDeviceModel model;
     const int Rate = 16000;
     readonly string folder;
-    readonly LineFinisher? finish;
+    readonly LineFinisher? finisher;
 
     /// <summary>How much earlier than the pause setting the recognizer is told a line has ended, in seconds.</summary>
     public const double ModelLag = 0.15;
@@ -32,7 +32,7 @@ public sealed class OnDeviceStream : ISpeechStream, IAsyncDisposable
     /// <summary>Opens a stream that will transcribe with the given model.</summary>
     public OnDeviceStream(OnDeviceModel model, string folder, LineFinisher? finisher = null)
     {
-        this.model = model; this.folder = folder; this.finish = finisher;
+        this.model = model; this.folder = folder; this.finisher = finisher;
         // Holds up to 1000 chunks. When decoding lags, the oldest audio is discarded, so writing
         // never waits and captions stay close to real time.
         _audio = Channel.CreateBounded<float[]>(new BoundedChannelOptions(1000) { FullMode = BoundedChannelFullMode.DropOldest });
@@ -108,7 +108,7 @@ public sealed class OnDeviceStream : ISpeechStream, IAsyncDisposable
         string last = "";
         // The audio of the line in progress, for the finishing pass; at most 35 s.
         var lineBuffer = new List<float>(10 * Rate);
-        using var vad = finish?.NewVad();
+        using var vad = finisher?.NewVad();
         // 512 samples is 32 ms at 16 kHz.
         var voiceChunk = new List<float>();    // samples not yet fed to the VAD (it takes 512 at a time)
         // -1 means no voice seen yet. lineVoiceStart belongs to the current line only when it is
@@ -303,12 +303,12 @@ public sealed class OnDeviceStream : ISpeechStream, IAsyncDisposable
     {
         var watch = Stopwatch.StartNew();
         string? finished;
-        if (finish is null) finished = TextStyle.Finish(live, model.Languages);
+        if (finisher is null) finished = TextStyle.Finish(live, model.Languages);
         else
         {
             // A finisher that throws falls back to the tidied live text, so one bad line does not
             // stop the stream.
-            try { finished = finish.Finish(audio.ToArray(), TextStyle.Live(live, model.Languages), model.Languages); }
+            try { finished = finisher.Finish(audio.ToArray(), TextStyle.Live(live, model.Languages), model.Languages); }
             catch { finished = TextStyle.Finish(live, model.Languages); }
         }
         // Fires for every finished line; the seconds include any fallback.
